@@ -18,6 +18,7 @@ namespace CyviRia
     public class Context : ApplicationContext
     {
         private readonly WebServer server;
+        private readonly LCSServiceDiscovery serviceDiscovery = new LCSServiceDiscovery();
 
         public Context()
         {
@@ -49,6 +50,9 @@ namespace CyviRia
 
             // Launch server
             server.StartServer();
+
+            // Quit once the machine-wide service shows up
+            serviceDiscovery.Start();
         }
     }
 }

@@ -55,7 +55,7 @@ namespace CyviRia
         {
             if (IsLCSServiceRunning())
             {
-                Bgp.Logging.Log("Local Com Server system service has been detected. This user instance of Local Com Server will now quit.", Logging.LogLevel.Informational);
+                Bgp.Logging.Log("Local Com Server system service has been detected. This user instance of Local Com Server will now quit.", Logging.LogLevel.Info);
                 Stop();
                 System.Windows.Forms.Application.Exit();
             }
