@@ -36,11 +36,12 @@ namespace Box.LocalComCore
             {
                 port = DefaultPort.ToString();
             }
+            string prefix = $"http://127.0.0.1:{port}/";
             try
             {
-                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Prefixes.Add(prefix);
                 listener.Start();
-                Log($"Listening on http://127.0.0.1:{port}/", LogLevel.Info);
+                Log("Listening on " + prefix, LogLevel.Info);
                 listener.BeginGetContext(HandleContext, null);
             }
             catch (Exception error)
