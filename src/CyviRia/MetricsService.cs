@@ -25,18 +25,25 @@ namespace CyviRia
         {
             // The constructor builds a sender but does not start it. Start replaces it with a
             // fresh one, so the crash handler's instance can record without ever being started.
-            metricSender = new MetricsSender(
-                "Box Tools Win exe",
-                "BoxTools",
-                Box.Desktop.DeviceId.DeviceIdHelper.GetDeviceId(false),
-                Assembly.GetExecutingAssembly().GetName().Version.ToString(),
-                "Box Local Com Server",
-                Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    @"Box\Box Tools\Metrics"),
-                GetEnvironment(),
-                MetricsConfig.GetMetricsEndpoint(),
-                WellKnownSidType.AuthenticatedUserSid);
+            try
+            {
+                metricSender = new MetricsSender(
+                    "Box Tools Win exe",
+                    "BoxTools",
+                    Box.Desktop.DeviceId.DeviceIdHelper.GetDeviceId(false),
+                    Assembly.GetExecutingAssembly().GetName().Version.ToString(),
+                    "Box Local Com Server",
+                    Path.Combine(
+                        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                        @"Box\Box Tools\Metrics"),
+                    GetEnvironment(),
+                    MetricsConfig.GetMetricsEndpoint(),
+                    WellKnownSidType.AuthenticatedUserSid);
+            }
+            catch (Exception error)
+            {
+                LogException(error, GetModuleAndMethodName(), LogLevel.Info, true);
+            }
         }
 
         public void Start()
@@ -83,7 +90,7 @@ namespace CyviRia
 
         public void RecordSingleMetricAsync(string metricName, Dictionary<string, string> metricData)
         {
-            metricSender.RecordSingleMetricAsync(metricName, metricData);
+            metricSender?.RecordSingleMetricAsync(metricName, metricData);
         }
 
         /// <summary>
