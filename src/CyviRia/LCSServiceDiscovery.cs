@@ -1,5 +1,4 @@
 using Bgp;
-using Box.Metrics.Reporter;
 using System.Threading;
 using Box;
 using System.Timers;
@@ -55,7 +54,7 @@ namespace CyviRia
         {
             if (IsLCSServiceRunning())
             {
-                Bgp.Logging.Log("Local Com Server system service has been detected. This user instance of Local Com Server will now quit.", Logging.LogLevel.Info);
+                Logging.Log("Local Com Server system service has been detected. This user instance of Local Com Server will now quit.", Logging.LogLevel.Info);
                 Stop();
                 System.Windows.Forms.Application.Exit();
             }
